@@ -16,9 +16,6 @@ using Microsoft.Win32.SafeHandles;
 
 namespace GARDAREN
 {
-	public delegate void ProcessMessageMethod(string position);
-	public delegate void SimpleMethod();
-
 	public partial class AppController
 	{
 		private enum _TraceMsgType { Verbose, Info, Warning, NotifyWarning, Error };
@@ -1614,20 +1611,20 @@ namespace GARDAREN
 			if (!SendNotifyLog) return;
 			pendingNotify = true;
 			if (!File.Exists(appName + FileExtension.NotifyServerCommand)) { File.CreateText(appName + FileExtension.NotifyServerCommand).Close(); }
-			if (File.Exists(DirectoryName.ToBeSend + "\\" + appName + FileExtension.NotifyServerCommand))
+			if (File.Exists(DirectoryName.ToBeSend + Path.DirectorySeparatorChar + appName + FileExtension.NotifyServerCommand))
 			{
 				if (fileWatcher == null)
 				{
 					WriteTraceMsg(TraceMsgType.Verbose, typeof(AppController), "Creating fileWatcher");
 					fileWatcher = new FileSystemWatcher();
-					fileWatcher.Path = Environment.CurrentDirectory + "\\" + DirectoryName.ToBeSend;
+					fileWatcher.Path = Environment.CurrentDirectory + Path.DirectorySeparatorChar + DirectoryName.ToBeSend;
 					fileWatcher.Filter = appName + FileExtension.NotifyServerCommand;
 					fileWatcher.Deleted += new FileSystemEventHandler(NotifyServerCommandFileDeleted);
 					fileWatcher.Renamed += new RenamedEventHandler(NotifyServerCommandFileRenamed);
 					fileWatcher.EnableRaisingEvents = true;
 					// Checked again after the watcher starts, in case the job disappeared before
 					// the watcher was active.
-					if (!File.Exists(DirectoryName.ToBeSend + "\\" + appName + FileExtension.NotifyServerCommand)) PrepareForNotify();
+					if (!File.Exists(DirectoryName.ToBeSend + Path.DirectorySeparatorChar + appName + FileExtension.NotifyServerCommand)) PrepareForNotify();
 				}
 			}
 			else PrepareForNotify();
@@ -1653,7 +1650,7 @@ namespace GARDAREN
 				if (!Directory.Exists(DirectoryName.ToBeSend)) { Directory.CreateDirectory(DirectoryName.ToBeSend); }
 
 				string filePath2 = appName + FileExtension.NotifyMsg;
-				string filePath3 = DirectoryName.ToBeSend + "\\" + filePath2;
+				string filePath3 = DirectoryName.ToBeSend + Path.DirectorySeparatorChar + filePath2;
 				if (File.Exists(filePath2))
 				{
 					// A file of the same name that has not been sent yet is never overwritten; the
@@ -1668,7 +1665,7 @@ namespace GARDAREN
 				else { iniFile.Write("MsgBodyFile", ""); }
 
 				filePath2 = appName + FileExtension.NotifyLog;
-				filePath3 = DirectoryName.ToBeSend + "\\" + filePath2;
+				filePath3 = DirectoryName.ToBeSend + Path.DirectorySeparatorChar + filePath2;
 				if (File.Exists(filePath2))
 				{
 					if (File.Exists(filePath3)) WriteTraceMsg(TraceMsgType.Warning, typeof(AppController), "Cannot prepare for notify - file exists: " + filePath3);
@@ -1680,7 +1677,7 @@ namespace GARDAREN
 				}
 				else { iniFile.Write("AttachedFiles", ""); }
 
-				File.Move(filePath1, DirectoryName.ToBeSend + "\\" + filePath1);
+				File.Move(filePath1, DirectoryName.ToBeSend + Path.DirectorySeparatorChar + filePath1);
 			}
 		}
 
@@ -1812,20 +1809,20 @@ namespace GARDAREN
 		{
 			if (!AutoArchiveLogs || archiveLogsInProgress || exiting) return;
 			if (!Directory.Exists(DirectoryName.Archive)) Directory.CreateDirectory(DirectoryName.Archive);
-			if (!File.Exists(DirectoryName.Archive + "\\" + appName + FileExtension.TraceLog) && !File.Exists(DirectoryName.Archive + "\\" + appName + FileExtension.NotifyMsg) && !File.Exists(DirectoryName.Archive + "\\" + appName + FileExtension.NotifyLog))
+			if (!File.Exists(DirectoryName.Archive + Path.DirectorySeparatorChar + appName + FileExtension.TraceLog) && !File.Exists(DirectoryName.Archive + Path.DirectorySeparatorChar + appName + FileExtension.NotifyMsg) && !File.Exists(DirectoryName.Archive + Path.DirectorySeparatorChar + appName + FileExtension.NotifyLog))
 			{
 				if (traceLog != null)
 				{
 					traceLog.WriteLine("<End of current log>");
 					traceLog.Close();
-					File.Move(appName + FileExtension.TraceLog, DirectoryName.Archive + "\\" + appName + FileExtension.TraceLog);
+					File.Move(appName + FileExtension.TraceLog, DirectoryName.Archive + Path.DirectorySeparatorChar + appName + FileExtension.TraceLog);
 					traceLog = new TraceLogWriter(appName + FileExtension.TraceLog);
 					traceLog.AutoFlush = true;
 				}
 				if (!SendNotifyLog)
 				{
-					if (File.Exists(appName + FileExtension.NotifyMsg)) File.Move(appName + FileExtension.NotifyMsg, DirectoryName.Archive + "\\" + appName + FileExtension.NotifyMsg);
-					if (File.Exists(appName + FileExtension.NotifyLog)) File.Move(appName + FileExtension.NotifyLog, DirectoryName.Archive + "\\" + appName + FileExtension.NotifyLog);
+					if (File.Exists(appName + FileExtension.NotifyMsg)) File.Move(appName + FileExtension.NotifyMsg, DirectoryName.Archive + Path.DirectorySeparatorChar + appName + FileExtension.NotifyMsg);
+					if (File.Exists(appName + FileExtension.NotifyLog)) File.Move(appName + FileExtension.NotifyLog, DirectoryName.Archive + Path.DirectorySeparatorChar + appName + FileExtension.NotifyLog);
 				}
 			}
 
@@ -1842,9 +1839,9 @@ namespace GARDAREN
 				string traceLogFileName = appName + FileExtension.TraceLog;
 				string notifyLogFileName = appName + FileExtension.NotifyLog;
 				string notifyMsgFileName = appName + FileExtension.NotifyMsg;
-				string traceLogFileNameAbs = DirectoryName.Archive + "\\" + traceLogFileName;
-				string notifyLogFileNameAbs = DirectoryName.Archive + "\\" + notifyLogFileName;
-				string notifyMsgFileNameAbs = DirectoryName.Archive + "\\" + notifyMsgFileName;
+				string traceLogFileNameAbs = DirectoryName.Archive + Path.DirectorySeparatorChar + traceLogFileName;
+				string notifyLogFileNameAbs = DirectoryName.Archive + Path.DirectorySeparatorChar + notifyLogFileName;
+				string notifyMsgFileNameAbs = DirectoryName.Archive + Path.DirectorySeparatorChar + notifyMsgFileName;
 				string arguments = "";
 				if (File.Exists(traceLogFileNameAbs)) arguments += traceLogFileName + " ";
 				if (File.Exists(notifyLogFileNameAbs)) arguments += notifyLogFileName + " ";
@@ -1853,7 +1850,7 @@ namespace GARDAREN
 				int i = 1;
 				// Picks the first free "<app>_N.7z" name, starting at 1.
 				do { archFileName = AppName + "_" + i++ + FileExtension.Archive; }
-				while (File.Exists(DirectoryName.Archive + "\\" + archFileName));
+				while (File.Exists(DirectoryName.Archive + Path.DirectorySeparatorChar + archFileName));
 				Execute7za(DirectoryName.Archive, string.Format("a -y {0} {1}", archFileName, arguments), true);
 				File.Delete(traceLogFileNameAbs);
 				File.Delete(notifyLogFileNameAbs);

@@ -18,7 +18,7 @@ namespace GARDAREN
 		private static int totalUnprocessed = 0;
 
 		public AppExitType AppExitType;
-		public AppRecoveryAction AppRecoveryAction = null;
+		public AppRecoveryAction AppRecoveryAction;
 		public int ExitCode = 1;
 		private bool processed = false;
 

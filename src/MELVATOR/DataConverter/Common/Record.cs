@@ -407,13 +407,12 @@ namespace GARDAREN.MELVATOR.DataConverter.Common
                 }
             }
 
-            // The exception is created but not thrown, so an empty line or an unterminated quote
-            // still produces a record.
+            // An empty line, an unterminated quote or a trailing delimiter gives no record.
             if (state != eState_Unquoted &&
                 state != eState_AfterUnquoted &&
                 state != eState_AfterQuoted &&
                 state != eState_FieldCompleted)
-                new FormatException("Unexpected end of line");
+                throw new FormatException("Unexpected end of line");
 
             if (state == eState_AfterQuoted)
                 field.Append('\"');

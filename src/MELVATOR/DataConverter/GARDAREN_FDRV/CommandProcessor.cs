@@ -191,8 +191,8 @@ namespace GARDAREN.MELVATOR.DataConverter.GARDAREN_FDRV {
             // instead, a "2 x 1.50 =" comment is printed and then one item at 3.10 is sold, so
             // AMOUNT wins when the figures disagree.
             if (cmd.HasParameter("QNTY") || cmd.HasParameter("PRICE")) {
-                decimal qnty = cmd.GetDecimal("QNTY"); // returns 0 if parameter is not present
-                decimal price = cmd.GetDecimal("PRICE"); // returns 0 if parameter is not present
+                decimal qnty = cmd.GetDecimal("QNTY", 0); // returns 0 if parameter is not present
+                decimal price = cmd.GetDecimal("PRICE", 0); // returns 0 if parameter is not present
                 if (cmd.HasParameter("AMOUNT")) {
                     decimal amount = cmd.GetDecimal("AMOUNT");
                     // Decimal multiplication is exact, so differences in trailing zeros do not

@@ -53,6 +53,22 @@ namespace GARDAREN.MELVATOR.DataConverter.SDRV
         }
     }
 
+    internal class EnterFiscalModeCommand : FiscalCommand
+    {
+        public bool AllowPercentModifiersWithoutAmount { get; set; }
+
+        public override string ToString()
+        {
+            Record record = new Record();
+
+            record.SetInteger(0, (long) FiscalCommandNumber.EnterFiscalMode);
+
+            record.SetBoolean(1, AllowPercentModifiersWithoutAmount);
+
+            return record.ToString();
+        }
+    }
+
     internal class ExitFiscalModeCommand : FiscalCommand
     {
         public override string ToString()
