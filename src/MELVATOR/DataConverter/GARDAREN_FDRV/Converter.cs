@@ -77,9 +77,7 @@ namespace GARDAREN.MELVATOR.DataConverter.GARDAREN_FDRV {
                 try {
                     // The check consumes the parameters it reads, so it gets a command of its own.
                     CommandProcessor.CheckSyntax(new FiscalCommand(lines[i]));
-                } catch (FormatException e) {
-                    throw new FdrvException("Line " + (i + 1) + ": " + e.Message, (int)ReturnCode.InputFileSyntaxError);
-                } catch (ArgumentException e) {
+                } catch (Exception e) when (e is FormatException || e is ArgumentException) {
                     throw new FdrvException("Line " + (i + 1) + ": " + e.Message, (int)ReturnCode.InputFileSyntaxError);
                 }
                 FiscalCommand command = new FiscalCommand(lines[i]);
