@@ -38,12 +38,12 @@ namespace GARDAREN.MELVATOR.DataConverter.Tests
         public void Server_AnswersEachBatchAndEndsAtExit()
         {
             using (WorkFolder folder = new WorkFolder())
-            using (Process process = folder.Start("SALE: DEPTNR=1; AMOUNT=2\nPAYMENT\n\nOPEN_DRAWER\nEXIT\n\n", "gardaren_fdrv", "/server"))
+            using (Process process = folder.Start("SALE: DEPTNR=1; AMOUNT=2\nPAYMENT\n\nSALE: PLUNR=99999999999999999999\n\nOPEN_DRAWER\nEXIT\n\n", "gardaren_fdrv", "/server"))
             {
                 // Standard input stays open: only EXIT ends the server.
                 Assert.True(process.WaitForExit(60000));
                 Assert.Equal(0, process.ExitCode);
-                Assert.Equal("0\n0\n", process.StandardOutput.ReadToEnd());
+                Assert.Matches("^0\n1 Line 1: .+\n0\n$", process.StandardOutput.ReadToEnd());
                 Assert.Contains("17", File.ReadAllLines(folder.File("SDRV.journal.txt")));
             }
         }

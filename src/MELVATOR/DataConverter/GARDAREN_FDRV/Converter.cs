@@ -77,7 +77,7 @@ namespace GARDAREN.MELVATOR.DataConverter.GARDAREN_FDRV {
                 try {
                     // The check consumes the parameters it reads, so it gets a command of its own.
                     CommandProcessor.CheckSyntax(new FiscalCommand(lines[i]));
-                } catch (Exception e) when (e is FormatException || e is ArgumentException) {
+                } catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException) {
                     throw new FdrvException("Line " + (i + 1) + ": " + e.Message, (int)ReturnCode.InputFileSyntaxError);
                 }
                 FiscalCommand command = new FiscalCommand(lines[i]);
