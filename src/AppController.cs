@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Diagnostics;
 using System.ServiceProcess;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Collections;
 using System.Globalization;
 using System.Text;
@@ -416,9 +417,9 @@ namespace GARDAREN
 			}
 			catch (Exception e)
 			{
-				// The sharing violation is recognised by the English text of the exception
-				// message.
-				if (e.Message.EndsWith("because it is being used by another process."))
+				// The sharing violation is recognised by its Win32 error code, 32
+				// (ERROR_SHARING_VIOLATION), which does not depend on the system's language.
+				if (e is IOException && (e.HResult & 0xFFFF) == 32)
 				{
 					string errMsg = "Another instance of " + appName + " is already running in working folder.";
 					if (SwitchToRunningInstance)
@@ -673,12 +674,13 @@ namespace GARDAREN
 		{
 			public UInt32 dwLength;
 			public UInt32 dwMemoryLoad;
-			public UInt32 dwTotalPhys;
-			public UInt32 dwAvailPhys;
-			public UInt32 dwTotalPageFile;
-			public UInt32 dwAvailPageFile;
-			public UInt32 dwTotalVirtual;
-			public UInt32 dwAvailVirtual;
+			// SIZE_T fields: pointer-sized, so 64 bits wide in a 64-bit process.
+			public UIntPtr dwTotalPhys;
+			public UIntPtr dwAvailPhys;
+			public UIntPtr dwTotalPageFile;
+			public UIntPtr dwAvailPageFile;
+			public UIntPtr dwTotalVirtual;
+			public UIntPtr dwAvailVirtual;
 		}
 
 		[DllImport("KERNEL32.DLL", SetLastError = true)]
@@ -690,9 +692,9 @@ namespace GARDAREN
 			{
 				MEMORYSTATUS ms = new MEMORYSTATUS();
 				GlobalMemoryStatus(ref ms);
-				// The value is converted to MB. The 32-bit GlobalMemoryStatus reports at most 4
-				// GB, so larger machines show a capped value.
-				int ret = (int)(ms.dwTotalPhys / 1024U / 1024U);
+				// The value is converted to MB. A 32-bit process is told at most 4 GB, so there
+				// larger machines show a capped value.
+				int ret = (int)(ms.dwTotalPhys.ToUInt64() / 1024U / 1024U);
 				return ret;
 			}
 		}
@@ -770,11 +772,15 @@ namespace GARDAREN
 
 		private static void NotifyThreadStatus(string msg, ArrayList threadCollection)
 		{
-			msg += " Count=" + threadCollection.Count + ": ";
 			string threadInfo = "";
-			foreach (Thread thread in threadCollection)
+			// Under the list's lock, as a thread that finishes now removes itself from the list.
+			lock (threadCollection)
 			{
-				threadInfo += " " + GetThreadInfo(thread);
+				msg += " Count=" + threadCollection.Count + ": ";
+				foreach (Thread thread in threadCollection)
+				{
+					threadInfo += " " + GetThreadInfo(thread);
+				}
 			}
 			NotifyWarning(NotifyType.SendNowWithLog, typeof(AppController), msg + threadInfo);
 		}
@@ -1347,7 +1353,9 @@ namespace GARDAREN
 				}
 			}
 
-			if (writeToScreenProcedure != null)
+			// One read of the field: a handler may unsubscribe on another thread meanwhile.
+			ProcessMessageMethod screenProcedure = writeToScreenProcedure;
+			if (screenProcedure != null)
 			{
 				if (NeedWrite(writeToScreen, msgType, className))
 				{
@@ -1355,7 +1363,7 @@ namespace GARDAREN
 					if (msgType == AppController._TraceMsgType.Verbose || msgType == AppController._TraceMsgType.Info) { }
 					else { strTor += " !!! " + GetMsgTypeName(msgType).PadRight(MaxMsgTypeLength, ' '); }
 					strTor += (caller + "=" + callerName).PadRight(MaxClassOrObjectNameLen + 8, ' ') + " Msg: " + msg;
-					writeToScreenProcedure(strTor);
+					screenProcedure(strTor);
 				}
 			}
 
@@ -1587,7 +1595,7 @@ namespace GARDAREN
 					lock (traceLogLock)
 					{
 						BeginArchiveLogs();
-						if (archiveLogsInProgress)
+						if (archiveLogsInProgress && traceLog != null)
 						{
 							traceLog.WriteLine(applicationInfo);
 							traceLog.WriteLine(environmentInfo);
@@ -1888,6 +1896,10 @@ namespace GARDAREN
 				else { WriteTraceMsg(TraceMsgType.Warning, typeof(AppController), "Can't start 7za.exe"); return -1; }
 			}
 
+			// Both outputs are read from the start, so a large output cannot fill the pipe and
+			// block 7-Zip before it exits.
+			Task<string> outputReader = process.StandardOutput.ReadToEndAsync();
+			Task<string> errorReader = process.StandardError.ReadToEndAsync();
 			try { process.PriorityClass = ProcessPriorityClass.BelowNormal; }
 			catch (InvalidOperationException) { /* nothing */ }
 			// Polls so that a shutdown can be noticed. The priority is then raised and 7-Zip gets
@@ -1916,11 +1928,9 @@ namespace GARDAREN
 			if (process.ExitCode == 0) { WriteTraceMsg(TraceMsgType.Verbose, typeof(AppController), "7za completed. ExitCode=" + process.ExitCode); }
 			else
 			{
-				// Output is read only after exit. A large output could fill the pipe and block the
-				// process before it exits.
-				string output = process.StandardOutput.ReadToEnd();
+				string output = outputReader.Result;
 				if (output.Length > 0) { WriteTraceMsg(TraceMsgType.Warning, typeof(AppController), "7za standard output:\n" + output); }
-				string error = process.StandardError.ReadToEnd();
+				string error = errorReader.Result;
 				if (error.Length > 0) { WriteTraceMsg(TraceMsgType.Warning, typeof(AppController), "7za error output:\n" + error); }
 				if (throwExceptionIfFailed) { throw new ApplicationException("7za.exe failed. ExitCode=" + process.ExitCode); }
 				else { WriteTraceMsg(TraceMsgType.Warning, typeof(ApplicationException), "7za failed. ExitCode=" + process.ExitCode); }

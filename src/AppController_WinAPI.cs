@@ -171,6 +171,9 @@ namespace GARDAREN
 
             private static void WriteFinalizerThreadInfo()
             {
+                // Unknown until a finalizer has run, which may not have happened when the first
+                // check times out.
+                if (finalizerThread == null) return;
                 WriteTraceMsg(TraceMsgType.Verbose, typeof(FinalizingChecker), "Finalizer thread: Priority={0}, IsBackground={1}, ThreadState={2}, IsAlive={3}, ApartmentState={4}", finalizerThread.Priority, finalizerThread.IsBackground, finalizerThread.ThreadState, finalizerThread.IsAlive, finalizerThread.GetApartmentState()); 
             }
 

@@ -48,6 +48,8 @@ namespace GARDAREN.MELVATOR.DataConverter.Tests
                 string log = File.ReadAllText(folder.File("DataConverter.log"));
                 Assert.Contains("MsgType=Verbose       Msg: Application: Name=DataConverter", log);
                 Assert.Contains("Msg: ExitMain.End", log);
+                string memTotal = File.ReadLines("/proc/meminfo").First(line => line.StartsWith("MemTotal:"));
+                Assert.Contains("RAM=" + long.Parse(memTotal.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries)[1]) / 1024 + " MB", log);
             }
         }
 

@@ -4,26 +4,27 @@
  * environment line) and FlushFileBuffers (forcing the trace log to disk).
  * DataConverter.exe.config maps kernel32.dll to this library when not on Windows.
  */
+#include <stddef.h>
 #include <stdint.h>
 #include <unistd.h>
 #include <sys/sysinfo.h>
 
-/* The layout of AppController.MEMORYSTATUS: eight 32-bit fields. */
+/* The layout of AppController.MEMORYSTATUS: two 32-bit fields, then six pointer-sized ones. */
 typedef struct {
 	uint32_t dwLength;
 	uint32_t dwMemoryLoad;
-	uint32_t dwTotalPhys;
-	uint32_t dwAvailPhys;
-	uint32_t dwTotalPageFile;
-	uint32_t dwAvailPageFile;
-	uint32_t dwTotalVirtual;
-	uint32_t dwAvailVirtual;
+	size_t dwTotalPhys;
+	size_t dwAvailPhys;
+	size_t dwTotalPageFile;
+	size_t dwAvailPageFile;
+	size_t dwTotalVirtual;
+	size_t dwAvailVirtual;
 } MEMORYSTATUS;
 
-/* A 32-bit field holds at most 4 GB, as with the 32-bit Windows call. */
-static uint32_t Cap(uint64_t bytes)
+/* A 32-bit process is told at most 4 GB, as with the Windows call. */
+static size_t Cap(uint64_t bytes)
 {
-	return bytes > UINT32_MAX ? UINT32_MAX : (uint32_t)bytes;
+	return bytes > SIZE_MAX ? SIZE_MAX : (size_t)bytes;
 }
 
 void GlobalMemoryStatus(MEMORYSTATUS *ms)
