@@ -24,6 +24,7 @@ namespace GARDAREN.MELVATOR.DataConverter.Tests
         {
             Assert.Equal(0, new Command("TOTAL").ParameterCount);
             Assert.Equal(1, new Command("SALE: A=1;").ParameterCount);
+            Assert.Equal(1, new Command("SALE: A=1; ").ParameterCount);
 
             Command command = new Command("COMMENT: TEXT=a; TEXT=b");
             Assert.Equal("a", command.ExtractParameter("TEXT"));

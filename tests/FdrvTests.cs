@@ -38,7 +38,7 @@ namespace GARDAREN.MELVATOR.DataConverter.Tests
         public void Server_AnswersEachBatchAndEndsAtExit()
         {
             using (WorkFolder folder = new WorkFolder())
-            using (Process process = folder.Start("SALE: DEPTNR=1; AMOUNT=2\nPAYMENT\n\nSALE: PLUNR=99999999999999999999\n\nOPEN_DRAWER\nEXIT\n\n", "gardaren_fdrv", "/server"))
+            using (Process process = folder.Start("COMMENT: TEXT=\"say \\\"hi\\\"\"; # greeting\nSALE: DEPTNR=1; AMOUNT=2\nPAYMENT\n\nSALE: PLUNR=99999999999999999999\n\nOPEN_DRAWER\nEXIT\n\n", "gardaren_fdrv", "/server"))
             {
                 // Standard input stays open: only EXIT ends the server.
                 Assert.True(process.WaitForExit(60000));

@@ -144,11 +144,17 @@ namespace GARDAREN.MELVATOR.DataConverter.Common
                     if (line[ptr] == '#')
                         return;
 
-                    // A trailing ';' is accepted, because the loop ends when ptr reaches the end.
+                    // A trailing ';' is accepted, also before blanks or a comment, because the
+                    // loop ends when ptr reaches the end.
                     if (line[ptr] != ';')
                         throw new FormatException("Missing ';' after '" + paramName + " = " + paramValue + "'");
                     else
+                    {
                         ptr++;
+                        SkipSpaces();
+                        if (ptr < line.Length && line[ptr] == '#')
+                            return;
+                    }
                 }
             }
         }

@@ -193,10 +193,10 @@ namespace GARDAREN.MELVATOR.DataConverter.Common
                 throw new ArgumentNullException(index.ToString(), "Field is empty");
 
             string val = Convert.ToString(fields[index]);
-            // Strips one pair of outer quotes. Doubled inner quotes from SetString are not
-            // collapsed back.
+            // Strips one pair of outer quotes and collapses the doubled inner quotes that
+            // SetString and Parse keep.
             if (val.StartsWith("\"") && val.EndsWith("\""))
-                val = val.Substring(1, val.Length - 2);
+                val = val.Substring(1, val.Length - 2).Replace("\"\"", "\"");
 
             return val;
         }
@@ -230,7 +230,7 @@ namespace GARDAREN.MELVATOR.DataConverter.Common
         public void SetString(int index, string val)
         {
             // Doubles embedded quotes and wraps the value, for example a"b becomes "a""b", which
-            // Parse reads back as "a"b".
+            // Parse reads back as the same "a""b".
             val = val.Replace("\"", "\"\"");
             val = '\"' + val + '\"';
 
@@ -293,8 +293,8 @@ namespace GARDAREN.MELVATOR.DataConverter.Common
         }
 
         /// <summary>
-        /// A quoted field keeps its surrounding quotes in the stored value. GetString removes them
-        /// later.
+        /// A quoted field keeps its surrounding quotes and doubled inner quotes in the stored value,
+        /// as SetString stores it. GetString removes them later.
         /// </summary>
         public static Record Parse(string line, char fieldDelimiter)
         {
@@ -351,10 +351,10 @@ namespace GARDAREN.MELVATOR.DataConverter.Common
                         throw new FormatException("Field contains illegal quote character");
                     else if (state == eState_AfterQuoted)
                     {
-                        // A second quote right after a quote is an escaped quote, and one quote
-                        // char is kept.
+                        // A second quote right after a quote is an escaped quote, and it is kept
+                        // doubled.
                         state = eState_Quoted;
-                        field.Append('\"');
+                        field.Append("\"\"");
                     }
                     else if (state == eState_FieldCompleted)
                         throw new FormatException("Quoted field contains extra characters");
@@ -417,8 +417,7 @@ namespace GARDAREN.MELVATOR.DataConverter.Common
             if (state == eState_AfterQuoted)
                 field.Append('\"');
 
-            // The last field is always stored, including an empty one, so "" yields a record with
-            // field 0 equal to "".
+            // The last field is always stored, so "" yields a record with field 0 equal to "".
             record[lastCopied] = field.ToString();
 
             return record;
