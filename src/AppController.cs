@@ -365,8 +365,8 @@ namespace GARDAREN
 					}
 					else if (workingDirValue.StartsWith("%UserAppData%"))
 					{
-						string commonAppData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
-						workingDirectory = workingDirValue.Replace("%UserAppData%", Path.Combine(commonAppData, "GARDAREN"));
+						string userAppData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
+						workingDirectory = workingDirValue.Replace("%UserAppData%", Path.Combine(userAppData, "GARDAREN"));
 						// The per-user application data folder differs for each user, so separate
 						// instances may run.
 						multipleInstancesAllowed = true;
@@ -1113,12 +1113,12 @@ namespace GARDAREN
 				}
 				if (MessageLoopUsed || (appType == AppType.Service && !exitMain))
 				{
-					Thread tst = new Thread(new ThreadStart(RunExitApplication));
-					tst.Start();
-					if (!tst.Join(TimeLeft(beginWait, ImportandThreadsFinishedTimeout))) 
+					Thread exitApplicationThread = new Thread(new ThreadStart(RunExitApplication));
+					exitApplicationThread.Start();
+					if (!exitApplicationThread.Join(TimeLeft(beginWait, ImportandThreadsFinishedTimeout))) 
 					{ 
 						WriteTraceMsg(TraceMsgType.Warning, typeof(AppController), "RunExitApplication does not finished correctly"); 
-						tst.Abort(); 
+						exitApplicationThread.Abort(); 
 					}
 				}
 				if (!waitExitMain.WaitOne(TimeLeft(beginWait, ImportandThreadsFinishedTimeout), false)) 
@@ -1359,11 +1359,11 @@ namespace GARDAREN
 			{
 				if (NeedWrite(writeToScreen, msgType, className))
 				{
-					string strTor = System.DateTime.Now.ToString(TimeFormat);
+					string screenMsg = System.DateTime.Now.ToString(TimeFormat);
 					if (msgType == AppController._TraceMsgType.Verbose || msgType == AppController._TraceMsgType.Info) { }
-					else { strTor += " !!! " + GetMsgTypeName(msgType).PadRight(MaxMsgTypeLength, ' '); }
-					strTor += (caller + "=" + callerName).PadRight(MaxClassOrObjectNameLen + 8, ' ') + " Msg: " + msg;
-					screenProcedure(strTor);
+					else { screenMsg += " !!! " + GetMsgTypeName(msgType).PadRight(MaxMsgTypeLength, ' '); }
+					screenMsg += (caller + "=" + callerName).PadRight(MaxClassOrObjectNameLen + 8, ' ') + " Msg: " + msg;
+					screenProcedure(screenMsg);
 				}
 			}
 
@@ -1475,16 +1475,16 @@ namespace GARDAREN
 									// During exit the watchdog is paused while the box is shown
 									// and restarted afterwards, so the user's reading time does
 									// not count against TotalExitTimeout.
-									Thread tst = new Thread(new ThreadStart(RunErrorMessageBox));
-									if (!exiting) { tst.Start(); tst.Join(); }
+									Thread messageBoxThread = new Thread(new ThreadStart(RunErrorMessageBox));
+									if (!exiting) { messageBoxThread.Start(); messageBoxThread.Join(); }
 									else
 									{
 										while (abortThread == null) { Thread.Sleep(10); }
 										abortThread.Abort();
 										abortThread.Join();
 										abortThread = null;
-										tst.Start();
-										tst.Join();
+										messageBoxThread.Start();
+										messageBoxThread.Join();
 										abortThread = new Thread(new ThreadStart(RunAbortApplication));
 										abortThread.Start();
 									}

@@ -16,12 +16,13 @@ namespace GARDAREN
 
         /// <summary>
         /// Checks that the finalizer thread works: it creates a garbage instance, collects, and
-        /// waits for the finalizer to signal tst. Only one check runs at a time; ready is the gate.
+        /// waits for the finalizer to signal finalized. Only one check runs at a time; ready is the
+        /// gate.
         /// </summary>
         private class FinalizingChecker
         {
             private static ManualResetEvent ready = new ManualResetEvent(true);
-            private static ManualResetEvent tst = new ManualResetEvent(false);
+            private static ManualResetEvent finalized = new ManualResetEvent(false);
             private static int maxWaitTimeMs;
             private static bool finalizingOk = true;
             private static Thread finalizerThread = null;
@@ -89,7 +90,7 @@ namespace GARDAREN
             {
                 try
                 {
-                    bool arrogance = false;
+                    bool recoveryTried = false;
                     // Two rounds. A recovery attempt (interrupt and abort of the recorded
                     // finalizer thread) happens at most once and resets the loop, so the two
                     // checks after it still run.
@@ -97,16 +98,16 @@ namespace GARDAREN
                     {
                         new FinalizingChecker();
                         GC.Collect();
-                        if (!tst.WaitOne(maxWaitTimeMs, false))
+                        if (!finalized.WaitOne(maxWaitTimeMs, false))
                         {
                             if (ContinueOnFinalizingFailed)
                             {
-                                if (RecoverFinalizing && !arrogance && finalizerThread != null)
+                                if (RecoverFinalizing && !recoveryTried && finalizerThread != null)
                                 {
                                     WriteTraceMsg(TraceMsgType.Warning, typeof(FinalizingChecker), "Finalizing does not work but try to recover");
                                     finalizerThread.Interrupt();
                                     finalizerThread.Abort();
-                                    arrogance = true;
+                                    recoveryTried = true;
                                     if (i == 1) { i--; }
                                 }
                                 else
@@ -144,13 +145,13 @@ namespace GARDAREN
                                 WriteFinalizerThreadInfo();
                             }
                             // finalizerThread is non-null here because the finalizer that
-                            // signalled tst set it.
+                            // signalled finalized set it.
                             if (lastFinalizerThreadApartmentState != finalizerThread.GetApartmentState())
                             {
                                 lastFinalizerThreadApartmentState = finalizerThread.GetApartmentState();
                                 WriteTraceMsg(TraceMsgType.Verbose, typeof(FinalizingChecker), "Finalizer thread ApartmentState changed to " + finalizerThread.GetApartmentState());
                             }
-                            if (arrogance)
+                            if (recoveryTried)
                             {
                                 NotifyWarning(NotifyType.SendLaterWithLog, typeof(FinalizingChecker), "Finalizing recovered");
                             }
@@ -179,7 +180,7 @@ namespace GARDAREN
 
             private FinalizingChecker()
             {
-                tst.Reset();
+                finalized.Reset();
             }
 
             /// <summary>
@@ -198,7 +199,7 @@ namespace GARDAREN
                     lastFinalizerThreadApartmentState = finalizerThread.GetApartmentState();
                     forceWriteFinalizerThreadInfo = true;
                 }
-                tst.Set();
+                finalized.Set();
             }
         }
     }
