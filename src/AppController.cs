@@ -476,11 +476,11 @@ namespace GARDAREN
 			environmentInfo = string.Format("Environment: Computer={0}, OS={1}, CLR={2}, RAM={3} MB", SystemInformation.ComputerName, Environment.OSVersion, Environment.Version, TotalPhysicalMemory);
 
 			// When the matching flag is set, the presence of "<app>.trace.ini" turns on tracing.
-			if (WriteTraceLogIfTraceIniExists && File.Exists(appName + ".trace.ini"))
+			if (WriteTraceLogIfTraceIniExists && File.Exists(appName + FileExtension.TraceIni))
 			{
 				WriteTraceLog = true;
 			}
-			if (WriteNotifyLogIfTraceIniExists && File.Exists(appName + ".trace.ini"))
+			if (WriteNotifyLogIfTraceIniExists && File.Exists(appName + FileExtension.TraceIni))
 			{
 				WriteNotifyLog = true;
 			}
@@ -510,7 +510,7 @@ namespace GARDAREN
 				// run from the previous one.
 				if (logFileExists) traceLog.WriteLine(AppStartedMsg);
 
-				string filePath = AppName + ".trace.ini";
+				string filePath = AppName + FileExtension.TraceIni;
 				if (File.Exists(filePath))
 				{
 					IniFile iniFile = new IniFile(filePath, true);
@@ -694,8 +694,7 @@ namespace GARDAREN
 				GlobalMemoryStatus(ref ms);
 				// The value is converted to MB. A 32-bit process is told at most 4 GB, so there
 				// larger machines show a capped value.
-				int ret = (int)(ms.dwTotalPhys.ToUInt64() / 1024U / 1024U);
-				return ret;
+				return (int)(ms.dwTotalPhys.ToUInt64() / 1024U / 1024U);
 			}
 		}
 
@@ -1652,40 +1651,40 @@ namespace GARDAREN
 			if (pendingNotify)
 			{
 				pendingNotify = false;
-				string filePath1 = appName + FileExtension.NotifyServerCommand;
-				IniFile iniFile = new IniFile(filePath1, false);
+				string jobFileName = appName + FileExtension.NotifyServerCommand;
+				IniFile iniFile = new IniFile(jobFileName, false);
 				iniFile.Section = "SendInfo";
 				if (!Directory.Exists(DirectoryName.ToBeSend)) { Directory.CreateDirectory(DirectoryName.ToBeSend); }
 
-				string filePath2 = appName + FileExtension.NotifyMsg;
-				string filePath3 = DirectoryName.ToBeSend + Path.DirectorySeparatorChar + filePath2;
-				if (File.Exists(filePath2))
+				string fileName = appName + FileExtension.NotifyMsg;
+				string toBeSendPath = DirectoryName.ToBeSend + Path.DirectorySeparatorChar + fileName;
+				if (File.Exists(fileName))
 				{
 					// A file of the same name that has not been sent yet is never overwritten; the
 					// local file stays for the next round.
-					if (File.Exists(filePath3)) WriteTraceMsg(TraceMsgType.Warning, typeof(AppController), "Cannot prepare for notify - file exists: " + filePath3);
+					if (File.Exists(toBeSendPath)) WriteTraceMsg(TraceMsgType.Warning, typeof(AppController), "Cannot prepare for notify - file exists: " + toBeSendPath);
 					else
 					{
-						File.Move(filePath2, filePath3);
-						iniFile.Write("MsgBodyFile", filePath2);
+						File.Move(fileName, toBeSendPath);
+						iniFile.Write("MsgBodyFile", fileName);
 					}
 				}
 				else { iniFile.Write("MsgBodyFile", ""); }
 
-				filePath2 = appName + FileExtension.NotifyLog;
-				filePath3 = DirectoryName.ToBeSend + Path.DirectorySeparatorChar + filePath2;
-				if (File.Exists(filePath2))
+				fileName = appName + FileExtension.NotifyLog;
+				toBeSendPath = DirectoryName.ToBeSend + Path.DirectorySeparatorChar + fileName;
+				if (File.Exists(fileName))
 				{
-					if (File.Exists(filePath3)) WriteTraceMsg(TraceMsgType.Warning, typeof(AppController), "Cannot prepare for notify - file exists: " + filePath3);
+					if (File.Exists(toBeSendPath)) WriteTraceMsg(TraceMsgType.Warning, typeof(AppController), "Cannot prepare for notify - file exists: " + toBeSendPath);
 					else
 					{
-						File.Move(filePath2, filePath3);
-						iniFile.Write("AttachedFiles", filePath2);
+						File.Move(fileName, toBeSendPath);
+						iniFile.Write("AttachedFiles", fileName);
 					}
 				}
 				else { iniFile.Write("AttachedFiles", ""); }
 
-				File.Move(filePath1, DirectoryName.ToBeSend + Path.DirectorySeparatorChar + filePath1);
+				File.Move(jobFileName, DirectoryName.ToBeSend + Path.DirectorySeparatorChar + jobFileName);
 			}
 		}
 
@@ -1948,7 +1947,7 @@ namespace GARDAREN
 					if (detailed)
 					{
 						CurrentProcess.Refresh();
-						sPrivateMemory = string.Format(", PrivateMemory=" + CurrentProcess.PrivateMemorySize64 / 1024 + " KB");
+						sPrivateMemory = ", PrivateMemory=" + CurrentProcess.PrivateMemorySize64 / 1024 + " KB";
 					}
 
 					_WriteTraceMsg(_TraceMsgType.Verbose, null, typeof(AppController).Name, "Data=" + System.GC.GetTotalMemory(false) / 1024 + " KB, WorkingSet=" + System.Environment.WorkingSet / 1024 + " KB" + sPrivateMemory);
