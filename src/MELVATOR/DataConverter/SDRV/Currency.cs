@@ -51,9 +51,7 @@ namespace GARDAREN.MELVATOR.DataConverter.SDRV
             }
             set
             {
-                // Allowed rate range is 0.00 to 99999.99999. The upper bound is unscaled 2*2^32 +
-                // 1410065407 = 9999999999 with scale 5.
-                if (value < new Decimal(0, 0, 0, false, 2) || value > new Decimal(1410065407, 2, 0, false, 5))
+                if (value < 0.00M || value > 99999.99999M)
                     throw new ArgumentOutOfRangeException();
                 this.rate = value;
             }
@@ -62,7 +60,7 @@ namespace GARDAREN.MELVATOR.DataConverter.SDRV
         public override string ToString()
         {
             Record record = new Record();
-            record.SetInteger(0, (long) this.Number);
+            record.SetInteger(0, this.Number);
             record.SetString(1, this.Name);
             record.SetDecimal(2, this.Rate);
             return record.ToString();

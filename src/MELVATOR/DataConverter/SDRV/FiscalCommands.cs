@@ -10,7 +10,7 @@ namespace GARDAREN.MELVATOR.DataConverter.SDRV {
 class DeptReturnCommand: DeptSaleReturnCommand
 {   public override string ToString()
     {   Record rec = new Record();
-        rec.SetInteger( 0, 5 );
+        rec.SetInteger( 0, (long) FiscalCommandNumber.DeptReturn );
         rec.SetInteger( 1, DeptNumber );
         rec.SetString( 2, ItemName ?? "" );
         // A missing quantity is written as 1, so an unset Qnty means a single unit.
@@ -81,7 +81,7 @@ abstract class PluSaleReturnCommand: FiscalCommand
 class PluSaleCommand: PluSaleReturnCommand
 {   public override string ToString()
     {   Record rec = new Record();
-        rec.SetInteger( 0, 6 );
+        rec.SetInteger( 0, (long) FiscalCommandNumber.PluSale );
         rec.SetInteger( 1, PluNumber );
         rec.SetDecimal( 2, Qnty ?? 1M );
         // An unset price is written as -1, a value the Price setter can never hold, so it marks
@@ -96,7 +96,7 @@ class PluSaleCommand: PluSaleReturnCommand
 class PluReturnCommand: PluSaleReturnCommand
 {   public override string ToString()
     {   Record rec = new Record();
-        rec.SetInteger( 0, 7 );
+        rec.SetInteger( 0, (long) FiscalCommandNumber.PluReturn );
         rec.SetInteger( 1, PluNumber );
         rec.SetDecimal( 2, Qnty ?? 1M );
         rec.SetDecimal( 3, Price ?? -1M );
@@ -148,7 +148,7 @@ class ModifierCommand: FiscalCommand
 
     public override string ToString()
     {   Record rec = new Record();
-        rec.SetInteger( 0, 8 );
+        rec.SetInteger( 0, (long) FiscalCommandNumber.Modifier );
         rec.SetInteger( 1, ModifierNumber );
         rec.SetDecimal( 2, amount );
         // The percent field is appended only when a rate is set, so a fixed-amount modifier has
@@ -162,7 +162,7 @@ class ModifierCommand: FiscalCommand
 class SubtotalCommand: FiscalCommand
 {   public override string ToString()
     {   Record rec = new Record();
-        rec.SetInteger( 0, 9 );
+        rec.SetInteger( 0, (long) FiscalCommandNumber.Subtotal );
         return rec.ToString();
     }
 }
@@ -202,7 +202,7 @@ abstract class PaymentCommand: FiscalCommand
 class TenderCommand: PaymentCommand
 {	public override string ToString()
 	{   Record rec = new Record();
-        rec.SetInteger( 0, 10 );
+        rec.SetInteger( 0, (long) FiscalCommandNumber.Tender );
         rec.SetInteger( 1, TenderNumber );
         // An unset amount is written as -1, which the Amount setter can never store, marking the
         // amount as absent.
@@ -214,7 +214,7 @@ class TenderCommand: PaymentCommand
 class ChangeCommand: PaymentCommand
 {	public override string ToString()
 	{   Record rec = new Record();
-        rec.SetInteger( 0, 11 );
+        rec.SetInteger( 0, (long) FiscalCommandNumber.Change );
         rec.SetInteger( 1, TenderNumber );
         // Change uses the same layout as tender, differing only in record type 11.
         rec.SetDecimal( 2, Amount ?? -1M );
@@ -273,7 +273,7 @@ abstract class TenderControlCommand: FiscalCommand
 class ReceiveOnAccountCommand: TenderControlCommand
 {   public override string ToString()
     {   Record rec = new Record();
-        rec.SetInteger( 0, 12 );
+        rec.SetInteger( 0, (long) FiscalCommandNumber.ReceiveOnAccount );
         rec.SetInteger( 1, TenderNumber );
         rec.SetDecimal( 2, Amount );
         rec.SetInteger( 3, Count ?? 1 );
@@ -288,7 +288,7 @@ class ReceiveOnAccountCommand: TenderControlCommand
 class PaidOutCommand: TenderControlCommand
 {   public override string ToString()
     {   Record rec = new Record();
-        rec.SetInteger( 0, 13 );
+        rec.SetInteger( 0, (long) FiscalCommandNumber.PaidOut );
         rec.SetInteger( 1, TenderNumber );
         rec.SetDecimal( 2, Amount );
         rec.SetInteger( 3, Count ?? 1 );
@@ -305,7 +305,7 @@ class PaidOutCommand: TenderControlCommand
 class CompleteTrnCommand: FiscalCommand
 { public override string ToString()
     {   Record rec = new Record();
-        rec.SetInteger( 0, 14 );
+        rec.SetInteger( 0, (long) FiscalCommandNumber.CompleteTrn );
         return rec.ToString();
     }
 }
@@ -313,7 +313,7 @@ class CompleteTrnCommand: FiscalCommand
 class CancelTrnCommand: FiscalCommand
 {	public override string ToString()
     {   Record rec = new Record();
-        rec.SetInteger( 0, 15 );
+        rec.SetInteger( 0, (long) FiscalCommandNumber.CancelTrn );
         return rec.ToString();
     }
 }
@@ -323,7 +323,7 @@ class ResumeTrnCommand: FiscalCommand
 
     public override string ToString()
     {	Record rec = new Record();
-        rec.SetInteger( 0, 19 );
+        rec.SetInteger( 0, (long) FiscalCommandNumber.ResumeTrn );
         // Record type 19 may carry the resumed subtotal; with none set, only the type code is
         // written.
         if( ResumedTrnSubtotal != null )
@@ -335,7 +335,7 @@ class ResumeTrnCommand: FiscalCommand
 class SuspendTrnCommand: FiscalCommand
 { public override string ToString()
     {   Record rec = new Record();
-        rec.SetInteger( 0, 20 );
+        rec.SetInteger( 0, (long) FiscalCommandNumber.SuspendTrn );
         return rec.ToString();
     }
 }
@@ -350,7 +350,7 @@ class ReportCommand: FiscalCommand
 
     public override string ToString()
     {   Record rec = new Record();
-        rec.SetInteger( 0, 16 );
+        rec.SetInteger( 0, (long) FiscalCommandNumber.Report );
         // Both enums are written as their underlying integer values.
         rec.SetInteger( 1, (int)ReportNumber );
         rec.SetInteger( 2, (int)Type );
@@ -367,7 +367,7 @@ class ReportByDateRangeCommand: ReportCommand
     /// </summary>
     public override string ToString()
     {   Record rec = new Record();
-        rec.SetInteger( 0, 16 );
+        rec.SetInteger( 0, (long) FiscalCommandNumber.Report );
         rec.SetInteger( 1, (int)ReportNumber );
         rec.SetInteger( 2, (int)Type );
         // Dates use the fixed pattern year.month.day, e.g. 2 March 2024 becomes "2024.03.02"; the
@@ -384,7 +384,7 @@ class ReportByZNumberCommand: ReportCommand
 
     public override string ToString()
     {   Record rec = new Record();
-        rec.SetInteger( 0, 16 );
+        rec.SetInteger( 0, (long) FiscalCommandNumber.Report );
         rec.SetInteger( 1, (int)ReportNumber );
         rec.SetInteger( 2, (int)Type );
         // Z-number bounds are written as given, with no range or order check.
@@ -401,7 +401,7 @@ class ReportByZNumberCommand: ReportCommand
 class NoSaleCommand: FiscalCommand
 {   public override string ToString()
     {   Record rec = new Record();
-        rec.SetInteger( 0, 17 );
+        rec.SetInteger( 0, (long) FiscalCommandNumber.NoSale );
         return rec.ToString();
     }
 }
@@ -409,7 +409,7 @@ class NoSaleCommand: FiscalCommand
 class LastReceiptCopyCommand: FiscalCommand
 { public override string ToString()
     {   Record rec = new Record();
-        rec.SetInteger( 0, 18 );
+        rec.SetInteger( 0, (long) FiscalCommandNumber.LastReceiptCopy );
         return rec.ToString();
     }
 }
@@ -418,7 +418,7 @@ class ClearErrorCommand: FiscalCommand
 {   public override string ToString()
     {   Record rec = new Record();
         // Error clearing uses type 101, outside the 5 to 20 range of the other commands.
-        rec.SetInteger( 0, 101 );
+        rec.SetInteger( 0, (long) FiscalCommandNumber.ClearError );
         return rec.ToString();
     }
 }

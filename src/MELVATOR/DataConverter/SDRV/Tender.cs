@@ -13,10 +13,7 @@ namespace GARDAREN.MELVATOR.DataConverter.SDRV
         private int number = 1;
         private string name = "";
         private int currencyNumber = 1;
-        /// <summary>
-        /// Defaults to 0.01 (unscaled 1 with scale 2).
-        /// </summary>
-        private decimal subtotalGranularity = new Decimal(1, 0, 0, false, 2);
+        private decimal subtotalGranularity = 0.01M;
         private bool openDrawer = true;
 
         public int Number
@@ -112,9 +109,9 @@ namespace GARDAREN.MELVATOR.DataConverter.SDRV
         public override string ToString()
         {
             Record record = new Record();
-            record.SetInteger(0, (long) this.number);
+            record.SetInteger(0, this.number);
             record.SetString(1, this.Name);
-            record.SetInteger(2, (long) this.CurrencyNumber);
+            record.SetInteger(2, this.CurrencyNumber);
             record.SetBoolean(3, this.IsAmountCompulsory);
             record.SetBoolean(4, this.IsOverTenderProhibited);
             record.SetBoolean(5, this.IsUnderTenderProhibited);
