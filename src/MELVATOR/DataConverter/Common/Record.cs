@@ -299,7 +299,7 @@ namespace GARDAREN.MELVATOR.DataConverter.Common
         public static Record Parse(string line, char fieldDelimiter)
         {
             Record record = new Record();
-            int lastCopied;
+            int fieldIndex;
             StringBuilder field = new StringBuilder();
 
             // All files are ANSI, so working as with ASCII
@@ -309,11 +309,11 @@ namespace GARDAREN.MELVATOR.DataConverter.Common
                 eState_Quoted = 2,          // Non-blank characters are found and beginning quote is found
                 eState_AfterUnquoted = 3,   // After unquoted string non-blank character is found
                 eState_AfterQuoted = 4,     // After quoted string non-blank character is found
-                eState_FieldCompleted = 5;  // When after quoted string non-blank character is found
+                eState_FieldCompleted = 5;  // After quoted string a blank is found
 
             byte state = eState_Initial;
 
-            lastCopied = 0;
+            fieldIndex = 0;
             for (int pos = 0; pos < line.Length; pos++)
             {
                 // Leading, interleaving and trailing spaces are ignored always
@@ -376,14 +376,14 @@ namespace GARDAREN.MELVATOR.DataConverter.Common
                              state == eState_FieldCompleted)
                     {
                         state = eState_Initial;
-                        record[lastCopied++] = field.ToString();
+                        record[fieldIndex++] = field.ToString();
                         field.Length = 0;
                     }
                     else if (state == eState_AfterQuoted)
                     {
                         state = eState_Initial;
                         field.Append('\"');
-                        record[lastCopied++] = field.ToString();
+                        record[fieldIndex++] = field.ToString();
                         field.Length = 0;
                     }
 
@@ -417,8 +417,9 @@ namespace GARDAREN.MELVATOR.DataConverter.Common
             if (state == eState_AfterQuoted)
                 field.Append('\"');
 
-            // The last field is always stored, so "" yields a record with field 0 equal to "".
-            record[lastCopied] = field.ToString();
+            // The last field is always stored, so a line of only "" gives one field, which GetString
+            // reads as an empty string.
+            record[fieldIndex] = field.ToString();
 
             return record;
         }

@@ -51,9 +51,8 @@ namespace GARDAREN.MELVATOR.DataConverter.GARDAREN_FDRV {
 
         /// <exception cref="FormatException">When processing of a fdrvCommand fail because its incorrect syntax or value(s)</exception>
         private static void ConvertToSDRV(FiscalCommand fdrvCommand, List<SDRV.FiscalCommand> sdrvCommands) {
-            // Each handler reads its parameters through Get* calls. The check after the switch
-            // treats any parameter still present as unprocessed, which suggests those calls
-            // consume parameters as they read them.
+            // Each handler reads its parameters through Get* calls, which consume them, so the
+            // check after the switch treats any parameter still present as unprocessed.
             switch (fdrvCommand.Name) {
                 case "COMMENT":
                     ProcessComment(fdrvCommand, sdrvCommands);
@@ -204,18 +203,18 @@ namespace GARDAREN.MELVATOR.DataConverter.GARDAREN_FDRV {
                         String s = String.Format("{0} x {1} =", qnty, price);
                         AddComment(outCmds, s);
 
-                        newCmd.Price = (decimal)amount;
+                        newCmd.Price = amount;
                         newCmd.Qnty = 1;
                     }
                 } else {
-                    newCmd.Price = (decimal)price;
-                    newCmd.Qnty = (decimal)qnty;
+                    newCmd.Price = price;
+                    newCmd.Qnty = qnty;
                 }
             } else {
                 // When neither QNTY nor PRICE is given, AMOUNT is sold as a single item.
                 decimal amount = cmd.GetDecimal("AMOUNT");
 
-                newCmd.Price = (decimal)amount;
+                newCmd.Price = amount;
                 newCmd.Qnty = 1;
             }
 

@@ -217,8 +217,8 @@ namespace GARDAREN.MELVATOR.DataConverter.SDRV
             Department dept = new Department();
             try {
                 Record record = Record.Parse(line);
-                // Only 7 fields are required, but index 7 is still read below. How a missing
-                // eighth field is handled depends on Record.GetInteger.
+                // Only 7 fields are checked here, but index 7 is still read below, and a missing
+                // eighth field makes the line unparsable too.
                 if (record.Count < 7) {
                     throw new FormatException("Department record must have at least 7 fields");
                 }
