@@ -44,7 +44,7 @@ namespace GARDAREN.MELVATOR.DataConverter.SDRV
             LastErrorMessage = record.GetString(2);
             // The cast does not validate the value, so an unknown number becomes an unnamed
             // KeylockPosition.
-            KeylockPosition = (KeylockPosition)(int)record.GetInteger(3);
+            KeylockPosition = (KeylockPosition)record.GetInteger(3);
             // The field must be greater than 0 here, whereas fields 0, 9 and 10 are tested with !=
             // 0, so a negative value gives false.
             IsInFiscalMode = record.GetInteger(4) > 0;
